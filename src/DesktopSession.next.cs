@@ -10,6 +10,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using PelvoTor;
 
 sealed class LabelPrintDialog : Form {
   readonly LabelPrintJob job;

@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Runtime;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,6 +14,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
+using PelvoTor;
 
 sealed class AccountingWindow:Form
 {
@@ -32,7 +34,7 @@ sealed class AccountingWindow:Form
  public AccountingWindow()
  {
   Text="حسابداری norvolix"; Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath); AutoScaleDimensions=new SizeF(96F,96F); AutoScaleMode=AutoScaleMode.Dpi; FormBorderStyle=FormBorderStyle.FixedSingle; MaximizeBox=false; StartPosition=FormStartPosition.CenterScreen;
-  Load+=(s,e)=>FitWindow(true); ResizeEnd+=(s,e)=>FitWindow(false); DpiChanged+=(s,e)=>BeginInvoke(new Action(()=>FitWindow(false))); Font=new Font("Segoe UI",10); MenuStrip menus=new MenuStrip{RightToLeft=RightToLeft.Yes};
+  Load+=(s,e)=>FitWindow(true); ResizeEnd+=(s,e)=>FitWindow(false); if(typeof(Form).GetEvent("DpiChanged")!=null)WatchDpi(); Font=new Font("Segoe UI",10); MenuStrip menus=new MenuStrip{RightToLeft=RightToLeft.Yes};
   ToolStripMenuItem account=new ToolStripMenuItem("حسابداری"); account.DropDownItems.Add("چاپ لیبل کالا    Ctrl+W",null,async(s,e)=>await Labels()); account.DropDownItems.Add("چاپ صفحه    Ctrl+P",null,async(s,e)=>await Print()); account.DropDownItems.Add(new ToolStripSeparator()); account.DropDownItems.Add("حساب\u200Cهای کسب\u200Cوکار",null,async(s,e)=>await OpenSection("accounts")); account.DropDownItems.Add("انتخاب حساب روی این رایانه",null,async(s,e)=>await ChooseLocalAccount()); account.DropDownItems.Add("افزودن حساب از فایل اتصال",null,async(s,e)=>await ImportAccountFile(AccountFileKind.Enrollment)); account.DropDownItems.Add("پشتیبان\u200Cها و آرشیو آنلاین",null,async(s,e)=>await OpenSection("store-backups")); account.DropDownItems.Add("بازیابی حساب از بکاپ",null,async(s,e)=>await ImportAccountFile(AccountFileKind.Backup)); account.DropDownItems.Add("آرشیو آنلاین مدیر در مرورگر",null,(s,e)=>{try{Process.Start(new ProcessStartInfo("https://accounting.panel-dortavio.example/backup-manager.html"){UseShellExecute=true});}catch(Exception error){Log("Archive browser: "+error.GetType().Name);MessageBox.Show(this,"مرورگر باز نشد؛ آرشیو آنلاین را از صفحهٔ بکاپ باز کن.","آرشیو آنلاین");}});account.DropDownItems.Add(new ToolStripSeparator()); account.DropDownItems.Add("خروج",null,(s,e)=>Close()); menus.Items.Add(account);
   ToolStripMenuItem edit=new ToolStripMenuItem("ویرایش"); foreach(string[] command in new[]{new[]{"واگرد    Ctrl+Z","^z"},new[]{"انجام دوباره    Ctrl+Y","^y"},new[]{"برش    Ctrl+X","^x"},new[]{"کپی    Ctrl+C","^c"},new[]{"چسباندن    Ctrl+V","^v"},new[]{"انتخاب همه    Ctrl+A","^a"}}){string keys=command[1];edit.DropDownItems.Add(command[0],null,(s,e)=>{if(browserPageReady){view.Focus();SendKeys.SendWait(keys);}});} menus.Items.Add(edit);
   ToolStripMenuItem display=new ToolStripMenuItem("نمایش"); display.DropDownItems.Add("تازه\u200Cسازی صفحه    Ctrl+R",null,async(s,e)=>await ReloadPage()); menus.Items.Add(display);
@@ -124,9 +126,11 @@ sealed class AccountingWindow:Form
  {
   Log("Startup stage: recreating failed browser control; profile preserved");browserGeneration++;var old=view;Controls.Remove(old);old.Dispose();view=new WebView2{Dock=DockStyle.Fill,Visible=true};Controls.Add(view);view.SendToBack();messagePanel.Visible=true;messagePanel.BringToFront();navigation.Reset();browserNeedsRecreate=false;
  }
+ [MethodImpl(MethodImplOptions.NoInlining)] private void WatchDpi(){DpiChanged+=(s,e)=>BeginInvoke(new Action(()=>FitWindow(false)));}
+ [MethodImpl(MethodImplOptions.NoInlining)] private int WindowDpi(){return DeviceDpi;}
  private void FitWindow(bool center)
  {
-  if(IsDisposed||WindowState!=FormWindowState.Normal) return; Rectangle area=Screen.FromControl(this).WorkingArea; int[] fit=DesktopWindowLayout.Fit(area.Width,area.Height,DeviceDpi); Size size=new Size(fit[0],fit[1]);
+  if(IsDisposed||WindowState!=FormWindowState.Normal) return; Rectangle area=Screen.FromControl(this).WorkingArea; int[] fit=DesktopWindowLayout.Fit(area.Width,area.Height,typeof(Control).GetProperty("DeviceDpi")!=null?WindowDpi():96); Size size=new Size(fit[0],fit[1]);
   int x=center?area.Left+(area.Width-size.Width)/2:Math.Max(area.Left,Math.Min(Left,area.Right-size.Width));
   int y=center?area.Top+(area.Height-size.Height)/2:Math.Max(area.Top,Math.Min(Top,area.Bottom-size.Height));
   MinimumSize=Size.Empty; MaximumSize=Size.Empty; Bounds=new Rectangle(x,y,size.Width,size.Height); MinimumSize=MaximumSize=size;
@@ -184,7 +188,7 @@ sealed class AccountingWindow:Form
   {
    if(!isCurrent.Invoke())return;string kind=e.ProcessFailedKind.ToString();DesktopBrowserRecovery recover=DesktopPolicy.BrowserFailure(kind);Log("Browser process event: "+kind+"; recovery="+recover.ToString());
    if(DesktopDownloadPolicy.BrowserTerminated(kind))RetireBrowserDownloads(browser,generation);
-   if(recover==DesktopBrowserRecovery.Preserve)return;
+   if(recover==DesktopBrowserRecovery.KeepPage)return;
    browserNeedsRecreate |= recover==DesktopBrowserRecovery.Recreate;
    browserPageReady=false;RetireNavigation();
    var failure=new IOException("The accounting window stopped: "+kind);
@@ -267,7 +271,7 @@ sealed class AccountingWindow:Form
    if(IsDisposed||item.Generation!=browserGeneration||!ReferenceEquals(item.Browser,view)){StopDownload(item);return;}
    string state=item.Operation.State.ToString();string reason=state=="Interrupted"?item.Operation.InterruptReason.ToString():"";
    DesktopDownloadDecision decision=DesktopDownloadPolicy.Decide(state,reason);
-   if(decision==DesktopDownloadDecision.Active)return;
+   if(decision==DesktopDownloadDecision.Pending)return;
    if(decision==DesktopDownloadDecision.Complete){FinishDownload(item);Log("Accounting output download completed.");return;}
    if(decision==DesktopDownloadDecision.Cancelled){FinishDownload(item);return;}
    if(StopDownload(item)){Log("Accounting output download interrupted: "+reason);QueueDownloadNotice(item,"دانلود کامل نشد و متوقف شد؛ فایل را کامل\u200Cشده در نظر نگیر. دوباره خروجی یا بکاپ را دریافت کن.");}

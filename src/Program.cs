@@ -59,7 +59,7 @@ namespace PelvoTor
     {
         internal const int ManifestLimit = 64 * 1024;
         internal const long MaximumInstallerBytes = 500L * 1024L * 1024L;
-        private static readonly Uri Origin = new Uri("https://accounting.panel-dortavio.example/");
+        private static readonly Uri Origin = new Uri(Environment.GetEnvironmentVariable("PELVOTOR_UPDATE_ORIGIN") ?? "https://accounting.panel-dortavio.example/");
         private static readonly Uri ManifestUri = new Uri(
             Origin, "downloads/latest.json");
         private static readonly Regex VersionPattern = new Regex(

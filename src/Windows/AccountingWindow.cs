@@ -124,7 +124,7 @@ sealed class AccountingWindow:Form
  }
  private void RecreateBrowser()
  {
-  Log("Startup stage: recreating failed browser control; profile preserved");browserGeneration++;var old=view;Controls.Remove(old);old.Dispose();view=new WebView2{Dock=DockStyle.Fill,Visible=true};Controls.Add(view);view.SendToBack();messagePanel.Visible=true;messagePanel.BringToFront();navigation.Reset();browserNeedsRecreate=false;
+  Log("Startup stage: recreating failed browser control; profile preserved");browserGeneration++;var old=view;Controls.Remove(old);old.Dispose();view=new WebView2{Dock=DockStyle.Fill,Visible=true};Controls.Add(view);Controls.SetChildIndex(view,Controls.GetChildIndex(MainMenuStrip));messagePanel.Visible=true;messagePanel.BringToFront();navigation.Reset();browserNeedsRecreate=false;
  }
  [MethodImpl(MethodImplOptions.NoInlining)] private void WatchDpi(){DpiChanged+=(s,e)=>BeginInvoke(new Action(()=>FitWindow(false)));}
  [MethodImpl(MethodImplOptions.NoInlining)] private int WindowDpi(){return DeviceDpi;}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -81,4 +82,26 @@ public class LabelPrintJobTests {
     Assert.True(navigation.Start(navigation.Address, 2, false)); Assert.False(navigation.Start(navigation.Address, 3, false));
     Assert.Equal(0, navigation.Complete(1, true)); Assert.Equal(-1, navigation.Complete(2, false)); Assert.Equal(0, navigation.Complete(2, true));
   }
+}
+
+public class UpdateServerTests {
+  // The update-server stand-in on the origin that test.runsettings gives UpdateClient.
+  static async Task<string> Download(bool tamper) {
+    string folder = Path.Combine(Path.GetTempPath(), "pelvotor-update-" + Guid.NewGuid().ToString("N")), installer = Path.Combine(folder, "Installer.exe");
+    Directory.CreateDirectory(folder); File.WriteAllBytes(installer, Encoding.ASCII.GetBytes(new string('u', 70000)));
+    string server = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "update-server", "server.py"));
+    using (Process serving = Process.Start(new ProcessStartInfo("python3", "\"" + server + "\" --version 0.21.0 --port 8765 --file \"" + installer + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+      try {
+        serving.StandardOutput.ReadLine();
+        UpdateClient client = new UpdateClient();
+        UpdateRelease release = await client.CheckAsync(CancellationToken.None);
+        Assert.Equal("PelvoTor-Setup-0.21.0-x64.exe", release.FileName); Assert.True(release.IsNewerThan(typeof(UpdateClient).Assembly.GetName().Version));
+        if (tamper) { byte[] changed = File.ReadAllBytes(installer); changed[100] = (byte)'x'; File.WriteAllBytes(installer, changed); }
+        string path = await client.DownloadAsync(release, Path.Combine(folder, "updates"), null, CancellationToken.None);
+        Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(path));
+        return path;
+      } finally { serving.Kill(); serving.WaitForExit(); }
+  }
+  [Fact] public async Task DownloadsTheAnnouncedInstaller() { Assert.EndsWith("PelvoTor-Setup-0.21.0-x64.exe", await Download(false)); }
+  [Fact] public async Task RefusesAnInstallerThatDiffersFromItsManifest() { await Assert.ThrowsAsync<InvalidDataException>(() => Download(true)); }
 }

@@ -1,5 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -39,6 +43,23 @@ public class WindowTests
       int engine = ExitEngine(run);
       WindowRun.Until(() => run.Closed, "the window to close without a warning");
       Assert.True(Stopped(engine));
+    }
+  }
+  [Fact] public void LabelsPrintFromThePreviewToAPdfOfTheLabelPaper()
+  {
+    string output = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "PDF");
+    using (WindowRun run = new WindowRun("فروشگاه مرکزی"))
+    {
+      run.Loaded(); DateTime start = DateTime.Now;
+      run.Script("labelOpen();document.getElementById('label-copies').value='3';document.getElementById('label-print').click()");
+      Form dialog = run.Dialog("چاپ لیبل کالا");
+      WindowRun.Until(() => run.Log.Contains("Label preview ready"), "the label preview");
+      dialog.Invoke(new Action(() => { WindowRun.Controls(dialog).OfType<ComboBox>().Single().SelectedItem = "PDF"; }));
+      WindowRun.Click(dialog, "چاپ لیبل");
+      WindowRun.Until(() => run.Script("document.getElementById('label-result').textContent").Contains("printed"), "the page to hear the result");
+      string pdf = null;
+      WindowRun.Until(() => (pdf = Directory.Exists(output) ? Directory.GetFiles(output, "*.pdf").FirstOrDefault(f => File.GetLastWriteTime(f) >= start) : null) != null, "the printed PDF");
+      WindowRun.Until(() => { try { return Regex.Matches(File.ReadAllText(pdf), @"/MediaBox\s*\[0 0 238\.\d* 70\.\d*\]").Count == 2; } catch (IOException) { return false; } }, "two 84 x 25 mm pages");
     }
   }
 }

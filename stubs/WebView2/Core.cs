@@ -31,8 +31,11 @@ namespace Microsoft.Web.WebView2.Core
   public sealed class CoreWebView2Environment
   {
     const string Chromium = "/usr/bin/chromium";
+    // One Chromium a profile folder, as WebView2 has one browser process a user data folder; it ends
+    // when the last page of the environment closes.
     static readonly Dictionary<string, CoreWebView2Environment> running = new Dictionary<string, CoreWebView2Environment>();
-    internal IBrowser Browser; internal string Downloads;
+    static readonly Dictionary<string, Task> closing = new Dictionary<string, Task>();
+    internal IBrowser Browser; internal string Downloads; string profile; int pages;
     public string BrowserVersionString { get; private set; }
     public static string GetAvailableBrowserVersionString(string browserExecutableFolder = null) { return GetAvailableBrowserVersionString(browserExecutableFolder, null); }
     public static string GetAvailableBrowserVersionString(string browserExecutableFolder, CoreWebView2EnvironmentOptions options)
@@ -51,7 +54,9 @@ namespace Microsoft.Web.WebView2.Core
     public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
     {
       string profile = Path.GetFullPath(userDataFolder ?? Path.Combine(Path.GetTempPath(), "webview2-standin"));
-      lock (running) { CoreWebView2Environment existing; if (running.TryGetValue(profile, out existing) && existing.Browser.IsConnected) return existing; }
+      Task ending;
+      lock (running) { CoreWebView2Environment existing; if (running.TryGetValue(profile, out existing) && existing.Browser.IsConnected) return existing; closing.TryGetValue(profile, out ending); }
+      if (ending != null) await ending.ContinueWith(t => t.Exception).ConfigureAwait(false);
       Directory.CreateDirectory(profile);
       IBrowser browser = await Puppeteer.LaunchAsync(new LaunchOptions
       {
@@ -60,11 +65,17 @@ namespace Microsoft.Web.WebView2.Core
         Args = new[] { "--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update", "--no-first-run", "--disable-sync", "--log-level=3",
           "--use-fake-device-for-media-stream", "--use-fake-ui-for-media-stream" }
       }).ConfigureAwait(false);
-      CoreWebView2Environment environment = new CoreWebView2Environment { Browser = browser, Downloads = Path.Combine(profile, "downloads") };
+      CoreWebView2Environment environment = new CoreWebView2Environment { Browser = browser, Downloads = Path.Combine(profile, "downloads"), profile = profile };
       environment.BrowserVersionString = (await browser.GetVersionAsync().ConfigureAwait(false)).Split('/').Last();
       Process process = browser.Process; AppDomain.CurrentDomain.ProcessExit += delegate { try { if (!process.HasExited) process.Kill(); } catch (Exception) { } };
       lock (running) running[profile] = environment;
       return environment;
+    }
+    internal void Opened() { Interlocked.Increment(ref pages); }
+    internal void Released()
+    {
+      if (Interlocked.Decrement(ref pages) != 0) return;
+      lock (running) { if (running.ContainsKey(profile) && running[profile] == this) running.Remove(profile); closing[profile] = Browser.CloseAsync(); }
     }
     public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers)
     {

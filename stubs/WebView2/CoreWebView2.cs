@@ -28,7 +28,7 @@ if(navigator.mediaDevices){const media=navigator.mediaDevices.getUserMedia.bind(
     readonly Control host; internal readonly IPage Page;
     readonly List<Tuple<string, CoreWebView2WebResourceContext>> filters = new List<Tuple<string, CoreWebView2WebResourceContext>>();
     readonly Dictionary<IRequest, ulong> navigations = new Dictionary<IRequest, ulong>();
-    ulong sequence; ulong? loading; int hostNavigation;
+    ulong sequence; ulong? loading; int hostNavigation; EventHandler browserExited;
     public CoreWebView2Environment Environment { get; private set; }
     public CoreWebView2Settings Settings { get; private set; }
     public string Source { get { return Page.Url; } }
@@ -58,7 +58,8 @@ if(navigator.mediaDevices){const media=navigator.mediaDevices.getUserMedia.bind(
       page.RequestFailed += (s, e) => core.Failed(e.Request);
       page.Load += (s, e) => core.Loaded();
       page.Error += (s, e) => core.Raise(() => core.ProcessFailed, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.RenderProcessExited });
-      environment.Browser.Disconnected += (s, e) => core.Raise(() => core.ProcessFailed, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.BrowserProcessExited });
+      core.browserExited = (s, e) => core.Raise(() => core.ProcessFailed, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.BrowserProcessExited });
+      environment.Browser.Disconnected += core.browserExited; environment.Opened();
       await page.SetRequestInterceptionAsync(true).ConfigureAwait(false);
       await core.WatchDownloads().ConfigureAwait(false);
       return core;
@@ -147,6 +148,7 @@ if(navigator.mediaDevices){const media=navigator.mediaDevices.getUserMedia.bind(
       Raise(() => NavigationCompleted, new CoreWebView2NavigationCompletedEventArgs { NavigationId = id, IsSuccess = false, WebErrorStatus = status });
     }
 
+    internal void Close() { Environment.Browser.Disconnected -= browserExited; Page.CloseAsync().ContinueWith(t => Environment.Released()); }
     public void Navigate(string uri) { Interlocked.Exchange(ref hostNavigation, 1); Page.GoToAsync(uri, new NavigationOptions { Timeout = 0 }).ContinueWith(t => t.Exception); }
     internal void Reload() { Interlocked.Exchange(ref hostNavigation, 1); Page.ReloadAsync(new ReloadOptions { Timeout = 0 }).ContinueWith(t => t.Exception); }
     public async Task<string> ExecuteScriptAsync(string javaScript)

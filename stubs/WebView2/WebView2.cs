@@ -23,8 +23,8 @@ namespace Microsoft.Web.WebView2.WinForms
       if (CoreWebView2 != null) return;
       if (creating == null) { CreateControl(); creating = CoreWebView2.CreateAsync(this, environment ?? await CoreWebView2Environment.CreateAsync()); }
       CoreWebView2 core = await creating;
-      if (closed) { await core.Page.CloseAsync(); throw new ObjectDisposedException("WebView2"); }
-      CoreWebView2 = core; await Viewport(); Capture(core);
+      if (closed) { core.Close(); throw new ObjectDisposedException("WebView2"); }
+      CoreWebView2 = core; await Viewport(); Mirror(core);
     }
     public Task<string> ExecuteScriptAsync(string script) { return CoreWebView2.ExecuteScriptAsync(script); }
     public void Reload() { CoreWebView2.Reload(); }
@@ -34,7 +34,7 @@ namespace Microsoft.Web.WebView2.WinForms
     }
     void Resized() { Input(Viewport); }
     protected override void OnSizeChanged(EventArgs e) { base.OnSizeChanged(e); Resized(); }
-    async void Capture(CoreWebView2 core)
+    async void Mirror(CoreWebView2 core)
     {
       while (!closed && !IsDisposed)
       {
@@ -81,7 +81,7 @@ namespace Microsoft.Web.WebView2.WinForms
     protected override void OnKeyPress(KeyPressEventArgs e) { base.OnKeyPress(e); if (!e.Handled && !char.IsControl(e.KeyChar)) { string text = e.KeyChar.ToString(); Input(() => CoreWebView2.Page.Keyboard.SendCharacterAsync(text)); } }
     protected override void Dispose(bool disposing)
     {
-      if (disposing && !closed) { closed = true; if (CoreWebView2 != null) CoreWebView2.Page.CloseAsync().ContinueWith(t => t.Exception); if (frame != null) frame.Dispose(); }
+      if (disposing && !closed) { closed = true; if (CoreWebView2 != null) CoreWebView2.Close(); if (frame != null) frame.Dispose(); }
       base.Dispose(disposing);
     }
   }

@@ -60,20 +60,34 @@ sealed class WindowRun : IDisposable
     Stopwatch clock = Stopwatch.StartNew();
     while (!condition()) { if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Waited for " + what); Thread.Sleep(200); }
   }
+  public string Text(string id) { try { return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<string>(Script("document.getElementById('" + id + "').textContent")); } catch (Exception) { return ""; } }
+  public void Restarted(Process before) { Until(() => { Process now = Field<Process>("engine"); return now != null && now != before && Field<bool>("browserPageReady"); }, "the engine to restart"); }
   public void Loaded() { try { Until(() => Log.Contains("Startup stage: local accounting page loaded"), "the page to load"); } catch (TimeoutException) { throw new TimeoutException(Log); } }
-  public Form Dialog(string title) { Form found = null; Until(() => (found = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title))) != null, "dialog " + title); return found; }
-  public static void Click(Form form, string text) { form.Invoke(new Action(() => Controls(form).OfType<Button>().First(b => b.Text == text).PerformClick())); }
+  public Form Dialog(string title) { Form found = null; Until(() => (found = OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible))) != null, "dialog " + title); return found; }
+  public static void Click(Form form, string text)
+  {
+    ui.Invoke(new Action(() => Controls(form).OfType<Button>().First(b => b.Text == text).PerformClick()));
+    Until(() => (bool)ui.Invoke(new Func<bool>(() => form.IsDisposed || !form.Visible)), "the dialog to close");
+  }
   public static System.Collections.Generic.IEnumerable<Control> Controls(Control parent) { foreach (Control child in parent.Controls) { yield return child; foreach (Control inner in Controls(child)) yield return inner; } }
   public bool Closed { get { return closed; } }
+  public void Menu(string text)
+  {
+    Window.BeginInvoke(new Action(() => Window.MainMenuStrip.Items.OfType<ToolStripMenuItem>().SelectMany(m => new[] { m }.Concat(m.DropDownItems.OfType<ToolStripItem>())).First(i => i.Text.StartsWith(text)).PerformClick()));
+  }
+  public void Choose(string title, string path, string button)
+  {
+    Form dialog = Dialog(title);
+    dialog.Invoke(new Action(() => { Controls(dialog).Where(c => c.GetType() == typeof(ComboBox)).Last().Text = path; Controls(dialog).OfType<Button>().First(b => b.Text == button).PerformClick(); }));
+  }
   public void Dispose()
   {
     if (!closed)
     {
       Process engine = Field<Process>("engine");
-      Window.Invoke(new Action(() => { typeof(AccountingWindow).GetField("canClose", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Window, true); Window.Close(); }));
+      Window.Invoke(new Action(() => { foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != Window).ToList()) open.Dispose(); typeof(AccountingWindow).GetField("canClose", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Window, true); Window.Close(); }));
       if (engine != null) try { engine.Kill(); engine.WaitForExit(); } catch (Exception) { }
     }
-    Until(() => closed, "the window to close", 30);
-    try { Directory.Delete(Data, true); } catch (Exception) { }
+    try { Until(() => closed, "the window to close", 30); Directory.Delete(Data, true); } catch (Exception) { }
   }
 }

@@ -151,7 +151,7 @@ namespace Microsoft.Web.WebView2.Core
     public bool IsUserInitiated { get; internal set; } public CoreWebView2PermissionState State { get; set; }
     public bool Handled { get; set; } public bool SavesInProfile { get; set; }
   }
-  public sealed class CoreWebView2Frame { public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested; internal bool Raise(CoreWebView2PermissionRequestedEventArgs e) { var handler = PermissionRequested; if (handler == null) return false; handler(this, e); return true; } }
+  public sealed class CoreWebView2Frame { public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested; internal void Raise(CoreWebView2PermissionRequestedEventArgs e) { var handler = PermissionRequested; if (handler != null) handler(this, e); } }
   public sealed class CoreWebView2FrameCreatedEventArgs : EventArgs { public CoreWebView2Frame Frame { get; internal set; } }
   public sealed class CoreWebView2ProcessFailedEventArgs : EventArgs { public CoreWebView2ProcessFailedKind ProcessFailedKind { get; internal set; } }
   public sealed class CoreWebView2Deferral

@@ -170,8 +170,7 @@ if(navigator.mediaDevices){const media=navigator.mediaDevices.getUserMedia.bind(
       CoreWebView2PermissionRequestedEventArgs asked = new CoreWebView2PermissionRequestedEventArgs { Uri = uri, PermissionKind = CoreWebView2PermissionKind.Camera, IsUserInitiated = user, State = CoreWebView2PermissionState.Default };
       await OnUi(() =>
       {
-        bool handled = false;
-        if (!top) foreach (CoreWebView2Frame frame in frames.Where(pair => pair.Key.Url == uri).Select(pair => pair.Value).ToList()) { handled |= frame.Raise(asked); if (asked.Handled) return; }
+        if (!top) foreach (CoreWebView2Frame frame in frames.Where(pair => pair.Key.Url == uri).Select(pair => pair.Value).ToList()) { frame.Raise(asked); if (asked.Handled) return; }
         var handler = PermissionRequested; if (handler != null) handler(this, asked);
       }).ConfigureAwait(false);
       return asked.State != CoreWebView2PermissionState.Deny;

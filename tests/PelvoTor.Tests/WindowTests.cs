@@ -206,4 +206,15 @@ public class WindowTests
     using (Process check = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelvoTor.exe") + "\" --check-webview") { UseShellExecute = false }))
     { check.WaitForExit(); Assert.Equal(0, check.ExitCode); }
   }
+  [Fact] public void EditMenuSendsItsKeysToThePage()
+  {
+    using (WindowRun run = new WindowRun("فروشگاه مرکزی"))
+    {
+      run.Loaded(); run.Script("document.getElementById('entry-text').value='rent';document.getElementById('entry-text').focus()");
+      run.Menu("انتخاب همه"); run.Menu("برش");
+      WindowRun.Until(() => run.Script("document.getElementById('entry-text').value") == "\"\"", "the text to be cut");
+      run.Menu("چسباندن");
+      WindowRun.Until(() => run.Script("document.getElementById('entry-text').value") == "\"rent\"", "the text to be pasted");
+    }
+  }
 }

@@ -64,8 +64,8 @@ class Store:
         index = self.index()
         return next((a for a in index["accounts"] if a["id"] == index["selected"]), None)
 
-    def add(self, name, source=None):
-        account_id = str(uuid.uuid4())
+    def add(self, name, source=None, account_id=None):
+        account_id = account_id or str(uuid.uuid4())
         target = self.ledger(account_id)
         if source:
             shutil.copyfile(source, target)
@@ -151,15 +151,7 @@ def join(store, path):
     index = store.index()
     if any(a["id"] == found[0][0] for a in index["accounts"]):
         raise Failure("این حساب قبلاً روی این رایانه اضافه شده است.")
-    target = store.ledger(found[0][0])
-    with sqlite3.connect(target) as db:
-        db.execute("CREATE TABLE account(id TEXT, name TEXT)")
-        db.execute("CREATE TABLE entries(id INTEGER PRIMARY KEY, at TEXT, text TEXT, amount INTEGER)")
-        db.execute("INSERT INTO account VALUES(?, ?)", found[0])
-    db.close()
-    index["accounts"].append({"id": found[0][0], "name": found[0][1], "independent": False})
-    index["selected"] = index["selected"] or found[0][0]
-    store.save(index)
+    store.add(found[0][1], account_id=found[0][0])
     return {"status": "account-enrolled"}
 
 

@@ -258,6 +258,7 @@ sealed class AccountingWindow:Form
   return false;
  }
  private bool CancelTrackedDownloads(){foreach(NativeDownload item in nativeDownloads.Values.ToArray())StopDownload(item);return !downloadPolicy.HasActive;}
+ private bool OwnsOpenForm(){return Application.OpenForms.Cast<Form>().Any(f=>f.Owner==this);}
  private void RetireBrowserDownloads(WebView2 browser,int generation)
  {
   foreach(NativeDownload item in nativeDownloads.Values.ToArray())
@@ -340,7 +341,7 @@ sealed class AccountingWindow:Form
  {
   string requestId=LabelPrintJob.RequestId(value);if(requestId==null||!isCurrent.Invoke())return;
   Action<string,string> reply=(state,detail)=>{if(isCurrent.Invoke())source.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(new{action="label-print-result",requestId=requestId,state=state,message=detail}));};
-  if(exitLifecycle.BlocksActivity||printingLabels||starting||linking||updating||shuttingDown||!browserPageReady||OwnedForms.Length!=0){reply("error","ابتدا پنجرهٔ باز برنامه را ببند و دوباره چاپ لیبل را بزن.");return;}
+  if(exitLifecycle.BlocksActivity||printingLabels||starting||linking||updating||shuttingDown||!browserPageReady||OwnsOpenForm()){reply("error","ابتدا پنجرهٔ باز برنامه را ببند و دوباره چاپ لیبل را بزن.");return;}
   LabelPrintJob request;try{request=LabelPrintJob.Parse(value);}catch(Exception){reply("error","اطلاعات چاپ لیبل معتبر نیست؛ پیش\u200Cنمایش را تازه کن.");return;}
   printingLabels=true;try{reply("accepted","");using(LabelPrintDialog dialog=new LabelPrintDialog(request,source.Environment,dataRoot,Log)){await dialog.ShowForAsync(this);reply(dialog.Outcome,dialog.ErrorMessage);}}catch(Exception error){Log("Label printing failed: "+error.GetType().Name);reply("error","چاپ کامل نشد؛ پیش از تلاش دوباره، صف چاپ ویندوز را بررسی کن.");}finally{printingLabels=false;}
  }
@@ -462,7 +463,7 @@ sealed class AccountingWindow:Form
  private Task<bool> InstallUpdate(UpdateRelease release,string path){return InstallUpdate(release,path,false);}
  private async Task AutomaticUpdate()
  {
-  if(exitLifecycle.BlocksActivity||downloadPolicy.HasActive||!automaticMenu.Checked||printingLabels||checkingUpdate||starting||linking||updating||shuttingDown||OwnedForms.Length!=0||view.CoreWebView2==null||!browserPageReady)return;
+  if(exitLifecycle.BlocksActivity||downloadPolicy.HasActive||!automaticMenu.Checked||printingLabels||checkingUpdate||starting||linking||updating||shuttingDown||OwnsOpenForm()||view.CoreWebView2==null||!browserPageReady)return;
   checkingUpdate=true;
   try
   {
@@ -485,7 +486,7 @@ sealed class AccountingWindow:Form
     var ready=new Dictionary<string,object>{{"version",release.VersionText},{"platform","windows-x64"},{"file",release.FileName},{"url",release.DownloadUrl.PathAndQuery},{"bytes",release.Bytes},{"sha256",release.Sha256},{"syncProtocol",release.SyncProtocol},{"installer",path}};
     string readyPath=Path.Combine(folder,"automatic-ready.json");string temporary=readyPath+".tmp";File.WriteAllText(temporary,new JavaScriptSerializer().Serialize(ready));if(File.Exists(readyPath))File.Replace(temporary,readyPath,null);else File.Move(temporary,readyPath);
    }
-   if(stagedRelease!=null&&DateTime.UtcNow>=nextInstallAttempt&&automaticMenu.Checked&&OwnedForms.Length==0)
+   if(stagedRelease!=null&&DateTime.UtcNow>=nextInstallAttempt&&automaticMenu.Checked&&!OwnsOpenForm())
     await InstallUpdate(stagedRelease,stagedInstaller,true);
   }catch(Exception error){nextUpdateCheck=DateTime.UtcNow.AddSeconds(30);Log("Automatic update deferred: "+error.GetType().Name);}
   finally{checkingUpdate=false;}
@@ -674,7 +675,7 @@ sealed class AccountingWindow:Form
   AcknowledgeShutdownFailure();
   return;
  }
- if(exitLifecycle.BlocksActivity||printingLabels||starting||linking||updating||OwnedForms.Length!=0)return;
+ if(exitLifecycle.BlocksActivity||printingLabels||starting||linking||updating||OwnsOpenForm())return;
  if(!BackupFinished())
  {
   MessageBox.Show(this,"پشتیبان\u200Cگیری هنوز تمام نشده است؛ کمی صبر کن و دوباره برنامه را ببند.",Text);

@@ -78,7 +78,7 @@ sealed class WindowRun : IDisposable
   public void Choose(string title, string path, string button)
   {
     Form dialog = Dialog(title);
-    dialog.Invoke(new Action(() => { Controls(dialog).Where(c => c.GetType() == typeof(ComboBox)).Last().Text = path; Controls(dialog).OfType<Button>().First(b => b.Text == button).PerformClick(); }));
+    dialog.BeginInvoke(new Action(() => { Controls(dialog).Where(c => c.GetType() == typeof(ComboBox)).Last().Text = path; Controls(dialog).OfType<Button>().First(b => b.Text == button).PerformClick(); }));
   }
   public void Dispose()
   {

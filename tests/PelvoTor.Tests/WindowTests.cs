@@ -26,10 +26,13 @@ public class WindowTests
     return engine;
   }
   static bool Stopped(int id) { try { return Process.GetProcessById(id).HasExited; } catch (ArgumentException) { return true; } }
-  [Fact] public void ExitWarnsWhenChangesHaveNoBackup()
+  [Fact] public void AfterAMessageBoxExitStillWarnsWhenChangesHaveNoBackup()
   {
     using (WindowRun run = new WindowRun("فروشگاه مرکزی"))
     {
+      run.Loaded(); run.Menu("دربارهٔ برنامه"); Form box = null;
+      WindowRun.Until(() => (box = run.OnUi(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Owner == run.Window && f.Visible))) != null, "the About box");
+      WindowRun.Click(box, "OK");
       int engine = ExitEngine(run);
       WindowRun.Click(run.Dialog("وضعیت بکاپ پیش از خروج"), "خروج با همین وضعیت");
       WindowRun.Until(() => run.Closed, "the window to close");

@@ -179,11 +179,7 @@ if(navigator.mediaDevices){const media=navigator.mediaDevices.getUserMedia.bind(
     {
       ICDPSession browser = await Environment.Browser.CreateCDPSessionAsync().ConfigureAwait(false);
       Directory.CreateDirectory(Environment.Downloads);
-      string context = null;
-      JsonElement? target = await Page.Client.SendAsync("Target.getTargetInfo").ConfigureAwait(false);
-      JsonElement info, id; if (target != null && target.Value.TryGetProperty("targetInfo", out info) && info.TryGetProperty("browserContextId", out id)) context = id.GetString();
       Dictionary<string, object> behavior = new Dictionary<string, object> { { "behavior", "allowAndName" }, { "downloadPath", Environment.Downloads }, { "eventsEnabled", true } };
-      if (context != null) behavior["browserContextId"] = context;
       Dictionary<string, Tuple<CoreWebView2DownloadOperation, Task<string>>> active = new Dictionary<string, Tuple<CoreWebView2DownloadOperation, Task<string>>>();
       browser.MessageReceived += async (s, e) =>
       {

@@ -510,7 +510,7 @@ sealed class AccountingWindow:Form
   }
   view.Enabled=false;await Task.Run(()=>UpdateClient.Verify(release,path));await StopEngine();stopped=true;
   string dir=AppDomain.CurrentDomain.BaseDirectory;
-  using(Process backup=new Process{StartInfo=new ProcessStartInfo(Path.Combine(dir,"runtime","python.exe"),"-X utf8 -u "+Quote(Path.Combine(dir,"app","windows_engine.py"))+" --update-backup"){WorkingDirectory=dir,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8}})
+  Process backup=new Process{StartInfo=new ProcessStartInfo(Path.Combine(dir,"runtime","python.exe"),"-X utf8 -u "+Quote(Path.Combine(dir,"app","windows_engine.py"))+" --update-backup"){WorkingDirectory=dir,UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8}};
   {
    bool backupStarted=false;
    updateBackup=backup;

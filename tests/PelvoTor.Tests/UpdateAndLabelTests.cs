@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using PelvoTor;
 using Xunit;
 
@@ -89,10 +90,8 @@ public class UpdateServerTests {
   static async Task<string> Download(bool tamper) {
     string folder = Path.Combine(Path.GetTempPath(), "pelvotor-update-" + Guid.NewGuid().ToString("N")), installer = Path.Combine(folder, "Installer.exe");
     Directory.CreateDirectory(folder); File.WriteAllBytes(installer, Encoding.ASCII.GetBytes(new string('u', 70000)));
-    string server = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "update-server", "server.py"));
-    using (Process serving = Process.Start(new ProcessStartInfo("python3", "\"" + server + "\" --version 0.21.0 --port 8765 --file \"" + installer + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+    using (Process serving = Serve(installer))
       try {
-        serving.StandardOutput.ReadLine();
         UpdateClient client = new UpdateClient();
         UpdateRelease release = await client.CheckAsync(CancellationToken.None);
         Assert.Equal("PelvoTor-Setup-0.21.0-x64.exe", release.FileName); Assert.True(release.IsNewerThan(typeof(UpdateClient).Assembly.GetName().Version));
@@ -100,6 +99,30 @@ public class UpdateServerTests {
         string path = await client.DownloadAsync(release, Path.Combine(folder, "updates"), null, CancellationToken.None);
         Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(path));
         return path;
+      } finally { serving.Kill(); serving.WaitForExit(); }
+  }
+  static Process Serve(string installer) {
+    string server = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "update-server", "server.py"));
+    Process serving = Process.Start(new ProcessStartInfo("python3", "\"" + server + "\" --version 0.21.0 --port 8765 --file \"" + installer + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+    serving.StandardOutput.ReadLine(); return serving;
+  }
+  static void Press(WindowRun run, Form dialog, string text) {
+    Button button = null;
+    WindowRun.Until(() => (button = run.OnUi(() => WindowRun.Controls(dialog).OfType<Button>().FirstOrDefault(b => b.Text == text && b.Enabled))) != null, "the button " + text);
+    dialog.BeginInvoke(new Action(() => button.PerformClick()));
+  }
+  // The update menu as a user takes it: check, download, install; the installer stand-in (built beside the tests) writes its arguments to NAME.args.
+  [Fact] public void TheUpdateMenuBacksUpStartsTheInstallerAndCloses() {
+    using (Process serving = Serve(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Installer.exe")))
+    using (WindowRun run = new WindowRun("فروشگاه مرکزی"))
+      try {
+        run.Loaded(); int engine = run.Field<Process>("engine").Id; run.Menu("به\u200Cروزرسانی برنامه");
+        Form dialog = run.Dialog("به\u200Cروزرسانی حسابداری norvolix");
+        Press(run, dialog, "دریافت نسخهٔ جدید"); Press(run, dialog, "شروع نصب نسخهٔ جدید");
+        WindowRun.Until(() => run.Closed, "the window to close");
+        Assert.True(WindowTests.Stopped(engine));
+        string[] args = null; WindowRun.Until(() => (args = Directory.GetFiles(Path.Combine(run.Folder, "updates"), "*.args", SearchOption.AllDirectories)).Length == 1, "the installer's arguments");
+        Assert.Equal("/UPDATE", File.ReadAllText(args[0]).Trim());
       } finally { serving.Kill(); serving.WaitForExit(); }
   }
   [Fact] public async Task DownloadsTheAnnouncedInstaller() { Assert.EndsWith("PelvoTor-Setup-0.21.0-x64.exe", await Download(false)); }

@@ -25,7 +25,7 @@ public class WindowTests
     run.Window.BeginInvoke(new Action(() => run.Window.Close()));
     return engine;
   }
-  static bool Stopped(int id) { try { return Process.GetProcessById(id).HasExited; } catch (ArgumentException) { return true; } }
+  internal static bool Stopped(int id) { try { return Process.GetProcessById(id).HasExited; } catch (ArgumentException) { return true; } }
   [Fact] public void AfterAMessageBoxExitStillWarnsWhenChangesHaveNoBackup()
   {
     using (WindowRun run = new WindowRun("فروشگاه مرکزی"))

@@ -472,7 +472,7 @@ sealed class AccountingWindow:Form
     try
     {
      string readyPath=Path.Combine(dataRoot,"updates","automatic-ready.json");
-     if(File.Exists(readyPath)&&new FileInfo(readyPath).Length<=65536){var ready=new JavaScriptSerializer().DeserializeObject(File.ReadAllText(readyPath)) as Dictionary<string,object>;UpdateRelease release=UpdateClient.Parse(ready);string installer=Convert.ToString(ready["installer"]);string root=Path.GetFullPath(Path.Combine(dataRoot,"updates"))+Path.DirectorySeparatorChar;if(release.IsNewerThan(Assembly.GetExecutingAssembly().GetName().Version)&&Path.GetFullPath(installer).StartsWith(root,StringComparison.OrdinalIgnoreCase)){await Task.Run(()=>UpdateClient.Verify(release,installer));stagedRelease=release;stagedInstaller=installer;}}
+     if(File.Exists(readyPath)&&new FileInfo(readyPath).Length<=UpdateClient.ManifestLimit){var ready=new JavaScriptSerializer().DeserializeObject(File.ReadAllText(readyPath)) as Dictionary<string,object>;UpdateRelease release=UpdateClient.Parse(ready);string installer=Convert.ToString(ready["installer"]);string root=Path.GetFullPath(Path.Combine(dataRoot,"updates"))+Path.DirectorySeparatorChar;if(release.IsNewerThan(Assembly.GetExecutingAssembly().GetName().Version)&&Path.GetFullPath(installer).StartsWith(root,StringComparison.OrdinalIgnoreCase)){await Task.Run(()=>UpdateClient.Verify(release,installer));stagedRelease=release;stagedInstaller=installer;}}
     }catch{}
    }
    if(stagedRelease==null&&DateTime.UtcNow>=nextUpdateCheck)
@@ -584,7 +584,7 @@ sealed class AccountingWindow:Form
    Task<byte[]> errors=ExitBackupPolicy.ReadBoundedAsync(process.StandardError.BaseStream,budget,cancel.Token);
    if(process.HasExited)exited.TrySetResult(true);
    completion=Task.WhenAll(exited.Task,output,errors);
-   if(await Task.WhenAny(completion,Task.Delay(8000))!=completion)return ExitBackupPolicy.Unknown();
+   if(await Task.WhenAny(completion,Task.Delay(ExitBackupPolicy.ProbeTimeoutMilliseconds))!=completion)return ExitBackupPolicy.Unknown();
    await completion;
    return process.ExitCode==0?ExitBackupPolicy.Parse(await output):ExitBackupPolicy.Unknown();
   }catch(Exception error){Log("Exit backup status unavailable: "+error.GetType().Name);return ExitBackupPolicy.Unknown();}

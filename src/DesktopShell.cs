@@ -133,7 +133,7 @@ internal static class DesktopTaskDeadline {
   internal static async Task Wait(Task task, int milliseconds, string stage, Task engineExited = null) {
     using (CancellationTokenSource timeout = new CancellationTokenSource()) {
       Task timer = Task.Delay(milliseconds, timeout.Token);
-      Task done = await Task.WhenAny((Task[])new[] { task, timer, engineExited ?? task });
+      Task done = await Task.WhenAny(new[] { task, timer, engineExited ?? task });
       if ((engineExited != null && engineExited.IsCompleted) || !Object.ReferenceEquals(done, task)) {
         task.ContinueWith(failed => { var ignored = failed.Exception; },
           CancellationToken.None,

@@ -147,7 +147,7 @@ sealed class AccountingWindow:Form
  private async Task ConfigureBrowser()
  {
   WebView2 browser=view;int generation=browserGeneration;
-  Func<bool> isCurrent=new Func<bool>(()=>generation==browserGeneration&&ReferenceEquals(view,browser)&&!IsDisposed&&!shuttingDown);
+  Func<bool> isCurrent=()=>generation==browserGeneration&&ReferenceEquals(view,browser)&&!IsDisposed&&!shuttingDown;
   CoreWebView2 core=browser.CoreWebView2;browser.ZoomFactor=displayZoom;
   core.Settings.IsZoomControlEnabled=false;
   await core.AddScriptToExecuteOnDocumentCreatedAsync("if(window===window.top&&location.origin==='http://127.0.0.1:4317'){Object.defineProperty(window,'accountingWindowsDesktop',{value:true})}");
@@ -155,13 +155,13 @@ sealed class AccountingWindow:Form
   await core.AddScriptToExecuteOnDocumentCreatedAsync("if(window===window.top&&location.origin==='http://127.0.0.1:4317'){Object.defineProperty(window,'accountingNativeLabelPrinting',{value:1})}");
   core.WebMessageReceived+=(s,e)=>
   {
-   if(!isCurrent.Invoke())return;
+   if(!isCurrent())return;
    if(!DesktopPolicy.IsLocal(e.Source)||!DesktopPolicy.IsLocal(view.Source?.AbsoluteUri))return;
    try{if(e.WebMessageAsJson.Length>4000000)return;var value=new JavaScriptSerializer{MaxJsonLength=4000000}.DeserializeObject(e.WebMessageAsJson) as Dictionary<string,object>;if(value!=null&&value.ContainsKey("action")&&Equals(value["action"],"print-labels")){BeginInvoke(new Action(async()=>await PrintLabels(core,value,isCurrent)));return;}if(value!=null&&value.Count==1&&value.ContainsKey("action")&&Convert.ToString(value["action"])=="select-enrollment"){BeginInvoke(new Action(async()=>await ImportAccountFile(AccountFileKind.Enrollment)));return;}if(value!=null&&value.Count==2&&value.ContainsKey("action")&&value.ContainsKey("capability")&&Convert.ToString(value["action"])=="independent-cutover"){string transferCapability=Convert.ToString(value["capability"]);if(System.Text.RegularExpressions.Regex.IsMatch(transferCapability??"", @"\A[0-9a-f]{64}\z"))BeginInvoke(new Action(async()=>await CutoverStore(transferCapability)));}}catch(ArgumentException){}
   };
   core.NavigationStarting+=(s,e)=>
   {
-   if(!isCurrent.Invoke()){e.Cancel=true;return;}
+   if(!isCurrent()){e.Cancel=true;return;}
    if(!browserNavigationsEnabled){navigation.Begin(e.NavigationId,false);e.Cancel=true;Log("Browser navigation "+e.NavigationId.ToString()+": retired startup; cancelled");return;}
    bool isDocument=DesktopPolicy.IsDocument(e.Uri);if(isDocument)documentEpoch++;navigation.Begin(e.NavigationId,isDocument);Log("Browser navigation "+e.NavigationId.ToString()+(isDocument?": local document":": intentionally cancelled"));if(isDocument)return;
    e.Cancel=true;
@@ -169,24 +169,24 @@ sealed class AccountingWindow:Form
   };
   core.NavigationCompleted+=(s,e)=>
   {
-   if(!isCurrent.Invoke()||!browserNavigationsEnabled)return;DesktopNavigationOutcome outcome=navigation.Complete(e.NavigationId,e.IsSuccess);
+   if(!isCurrent()||!browserNavigationsEnabled)return;DesktopNavigationOutcome outcome=navigation.Complete(e.NavigationId,e.IsSuccess);
    if(outcome==DesktopNavigationOutcome.Ignored){Log("Browser navigation "+e.NavigationId.ToString()+": cancelled, superseded or retired completion");return;}
    Log("Browser navigation "+e.NavigationId.ToString()+": "+e.WebErrorStatus.ToString());
    if(outcome==DesktopNavigationOutcome.Failed){var failure=new IOException("The accounting page could not load: "+e.WebErrorStatus.ToString());if(navigationReady!=null)navigationReady.TrySetException(failure);else Fail(failure.Message);return;}
    if(navigationReady!=null){navigationReady.TrySetResult(true);return;}
    browserPageReady=true;hasPresentedPage=true;startupFailed=false;messagePanel.Visible=false;view.Visible=true;view.Focus();
   };
-  core.NewWindowRequested+=(s,e)=>{e.Handled=true;if(!isCurrent.Invoke())return;if(DesktopPolicy.IsDocument(e.Uri))core.Navigate(e.Uri);else if(e.IsUserInitiated&&DesktopPolicy.IsExternalLink(e.Uri))try{Process.Start(new ProcessStartInfo(e.Uri){UseShellExecute=true});}catch(Exception error){Log("External window could not open: "+error.GetType().Name);}};
+  core.NewWindowRequested+=(s,e)=>{e.Handled=true;if(!isCurrent())return;if(DesktopPolicy.IsDocument(e.Uri))core.Navigate(e.Uri);else if(e.IsUserInitiated&&DesktopPolicy.IsExternalLink(e.Uri))try{Process.Start(new ProcessStartInfo(e.Uri){UseShellExecute=true});}catch(Exception error){Log("External window could not open: "+error.GetType().Name);}};
   bool frameIsolationReady=true;
   core.FrameCreated+=(s,created)=>{try{created.Frame.PermissionRequested+=(frameSender,request)=>{request.State=CoreWebView2PermissionState.Deny;try{request.Handled=true;request.SavesInProfile=false;}catch(Exception error){frameIsolationReady=false;Log("Camera frame denial: "+error.GetType().Name);}};}catch(Exception error){frameIsolationReady=false;Log("Camera frame isolation unavailable: "+error.GetType().Name);}};
   core.PermissionRequested+=(s,e)=>
   {
    e.State=CoreWebView2PermissionState.Deny;
-   try{e.SavesInProfile=false;if(DesktopPolicy.CameraMayPrompt(e.Uri,core.Source,trustedEngineAddress,e.PermissionKind==CoreWebView2PermissionKind.Camera,e.IsUserInitiated,isCurrent.Invoke()&&!exitLifecycle.BlocksActivity&&browserPageReady&&browserNavigationsEnabled&&!starting&&!linking&&!updating,frameIsolationReady))e.State=CoreWebView2PermissionState.Default;}catch(Exception error){Log("Camera permission remains denied: "+error.GetType().Name);}
+   try{e.SavesInProfile=false;if(DesktopPolicy.CameraMayPrompt(e.Uri,core.Source,trustedEngineAddress,e.PermissionKind==CoreWebView2PermissionKind.Camera,e.IsUserInitiated,isCurrent()&&!exitLifecycle.BlocksActivity&&browserPageReady&&browserNavigationsEnabled&&!starting&&!linking&&!updating,frameIsolationReady))e.State=CoreWebView2PermissionState.Default;}catch(Exception error){Log("Camera permission remains denied: "+error.GetType().Name);}
   };
   core.ProcessFailed+=(s,e)=>
   {
-   if(!isCurrent.Invoke())return;string kind=e.ProcessFailedKind.ToString();DesktopBrowserRecovery recover=DesktopPolicy.BrowserFailure(kind);Log("Browser process event: "+kind+"; recovery="+recover.ToString());
+   if(!isCurrent())return;string kind=e.ProcessFailedKind.ToString();DesktopBrowserRecovery recover=DesktopPolicy.BrowserFailure(kind);Log("Browser process event: "+kind+"; recovery="+recover.ToString());
    if(DesktopDownloadPolicy.BrowserTerminated(kind))RetireBrowserDownloads(browser,generation);
    if(recover==DesktopBrowserRecovery.KeepPage)return;
    browserNeedsRecreate |= recover==DesktopBrowserRecovery.Recreate;
@@ -211,13 +211,13 @@ sealed class AccountingWindow:Form
     item.Operation.StateChanged+=item.Handler;
     deferred=e.GetDeferral();
     e.Handled=true;
-    if(!isCurrent.Invoke()||exitLifecycle.BlocksActivity||starting||linking||updating||!browserPageReady||!browserNavigationsEnabled||!DesktopPolicy.IsDocument(item.Operation.Uri)){StopDownload(item);complete();return;}
+    if(!isCurrent()||exitLifecycle.BlocksActivity||starting||linking||updating||!browserPageReady||!browserNavigationsEnabled||!DesktopPolicy.IsDocument(item.Operation.Uri)){StopDownload(item);complete();return;}
     BeginInvoke(new Action(()=>{
      bool accepted=false;
      try
      {
-      if(!downloadPolicy.Contains(item.Id)||!isCurrent.Invoke()||exitLifecycle.BlocksActivity||starting||linking||updating||!browserPageReady||!browserNavigationsEnabled)return;
-      using(SaveFileDialog dialog=new SaveFileDialog{Title="ذخیرهٔ خروجی حسابداری",FileName=DesktopPolicy.SafeFilename(e.ResultFilePath),InitialDirectory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads"),Filter="همهٔ فایل\u200Cها|*.*",OverwritePrompt=true,RestoreDirectory=true}){if(dialog.ShowDialog(this)!=DialogResult.OK||!downloadPolicy.Contains(item.Id)||!isCurrent.Invoke()||exitLifecycle.BlocksActivity||starting||linking||updating||!browserPageReady||!browserNavigationsEnabled)return;e.ResultFilePath=dialog.FileName;accepted=true;}
+      if(!downloadPolicy.Contains(item.Id)||!isCurrent()||exitLifecycle.BlocksActivity||starting||linking||updating||!browserPageReady||!browserNavigationsEnabled)return;
+      using(SaveFileDialog dialog=new SaveFileDialog{Title="ذخیرهٔ خروجی حسابداری",FileName=DesktopPolicy.SafeFilename(e.ResultFilePath),InitialDirectory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),"Downloads"),Filter="همهٔ فایل\u200Cها|*.*",OverwritePrompt=true,RestoreDirectory=true}){if(dialog.ShowDialog(this)!=DialogResult.OK||!downloadPolicy.Contains(item.Id)||!isCurrent()||exitLifecycle.BlocksActivity||starting||linking||updating||!browserPageReady||!browserNavigationsEnabled)return;e.ResultFilePath=dialog.FileName;accepted=true;}
      }catch(Exception error){Log("Download selection failed: "+error.GetType().Name);QueueDownloadNotice(item,"دریافت فایل شروع نشد؛ دوباره خروجی را دریافت کن.");}
      finally{if(!accepted)StopDownload(item);complete();}
     }));
@@ -339,8 +339,8 @@ sealed class AccountingWindow:Form
  private async Task Labels(){if(exitLifecycle.BlocksActivity||view.CoreWebView2==null||!browserPageReady)return;await view.ExecuteScriptAsync("if(typeof labelOpen==='function') labelOpen();");}
  private async Task PrintLabels(CoreWebView2 source,Dictionary<string,object> value,Func<bool> isCurrent)
  {
-  string requestId=LabelPrintJob.RequestId(value);if(requestId==null||!isCurrent.Invoke())return;
-  Action<string,string> reply=(state,detail)=>{if(isCurrent.Invoke())source.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(new{action="label-print-result",requestId=requestId,state=state,message=detail}));};
+  string requestId=LabelPrintJob.RequestId(value);if(requestId==null||!isCurrent())return;
+  Action<string,string> reply=(state,detail)=>{if(isCurrent())source.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(new{action="label-print-result",requestId=requestId,state=state,message=detail}));};
   if(exitLifecycle.BlocksActivity||printingLabels||starting||linking||updating||shuttingDown||!browserPageReady||OwnsOpenForm()){reply("error","ابتدا پنجرهٔ باز برنامه را ببند و دوباره چاپ لیبل را بزن.");return;}
   LabelPrintJob request;try{request=LabelPrintJob.Parse(value);}catch(Exception){reply("error","اطلاعات چاپ لیبل معتبر نیست؛ پیش\u200Cنمایش را تازه کن.");return;}
   printingLabels=true;try{reply("accepted","");using(LabelPrintDialog dialog=new LabelPrintDialog(request,source.Environment,dataRoot,Log)){await dialog.ShowForAsync(this);reply(dialog.Outcome,dialog.ErrorMessage);}}catch(Exception error){Log("Label printing failed: "+error.GetType().Name);reply("error","چاپ کامل نشد؛ پیش از تلاش دوباره، صف چاپ ویندوز را بررسی کن.");}finally{printingLabels=false;}

@@ -516,10 +516,10 @@ sealed class AccountingWindow:Form
    updateBackup=backup;
    try
    {
-    backup.Start();backupStarted=true;var captureCompleted=backup.StandardOutput.ReadToEndAsync();var errorsTask=backup.StandardError.ReadToEndAsync();
-    if(!await Task.Run(()=>backup.WaitForExit(120000))){backup.Kill();if(!await Task.Run(()=>backup.WaitForExit(30000)))throw new TimeoutException("Update backup is still stopping. Wait before retrying.");await captureCompleted;await errorsTask;throw new TimeoutException("Update backup has not finished. Installation was not started.");}
-    var serializer2=new JavaScriptSerializer();string raw=await captureCompleted;var set=serializer2.DeserializeObject(raw) as Dictionary<string,object>;string errors=await errorsTask;
-    if(backup.ExitCode!=0||set==null||!set.ContainsKey("status")||Convert.ToString(set["status"])!="update-backup-ready"||(!set.ContainsKey("verified")||!Equals(set["verified"],true))&&(!set.ContainsKey("skipped")||!Equals(set["skipped"],true)))
+    backup.Start();backupStarted=true;var output=backup.StandardOutput.ReadToEndAsync();var errorsTask=backup.StandardError.ReadToEndAsync();
+    if(!await Task.Run(()=>backup.WaitForExit(120000))){backup.Kill();if(!await Task.Run(()=>backup.WaitForExit(30000)))throw new TimeoutException("Update backup is still stopping. Wait before retrying.");await output;await errorsTask;throw new TimeoutException("Update backup has not finished. Installation was not started.");}
+    string raw=await output;var answer=serializer.DeserializeObject(raw) as Dictionary<string,object>;string errors=await errorsTask;
+    if(backup.ExitCode!=0||answer==null||!answer.ContainsKey("status")||Convert.ToString(answer["status"])!="update-backup-ready"||(!answer.ContainsKey("verified")||!Equals(answer["verified"],true))&&(!answer.ContainsKey("skipped")||!Equals(answer["skipped"],true)))
     {
      Log("Update backup failed: "+errors);throw new IOException("Verified backup was not created.");
     }

@@ -1,6 +1,6 @@
 """Stand-in for the maker's update server (https://accounting.panel-dortavio.example/downloads/).
 
-Serves, on 127.0.0.1, /downloads/latest.json, the manifest that UpdateClient.Parse (src/Program.cs)
+Serves, on 127.0.0.1, /downloads/latest.json, the manifest that UpdateClient.Parse (src/UpdateAndLabel.cs)
 takes, computed from the installer file it is given, and /downloads/PelvoTor-Setup-VERSION-x64.exe,
 that file's bytes as they are when asked for. Standard library only.
 
